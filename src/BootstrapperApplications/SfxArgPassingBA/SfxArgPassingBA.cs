@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+[assembly: BootstrapperApplication(typeof(SfxArgPassingBA.SfxArgPassingBA))]
+
 namespace SfxArgPassingBA
 {
     public class SfxArgPassingBA: BootstrapperApplication
