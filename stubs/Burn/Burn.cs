@@ -63,11 +63,11 @@ namespace Burn
 
         public void Apply(IntPtr hwndParent) => requests.Add(() =>
         {
+            variables.TryGetValue("CommandLineArgs", out string args);
             foreach (string id in packages)
             {
                 if (planned[id] == RequestState.Present)
                 {
-                    variables.TryGetValue("CommandLineArgs", out string args);
                     Console.WriteLine($"Installing {id} with CommandLineArgs: {args}");
                 }
             }
